@@ -1,0 +1,12 @@
+namespace IxmeRix.Models
+{
+    public enum UpdatePhase
+    {
+        Waiting,
+        Preparing,
+        Checking,
+        Downloading,
+        Finished,
+        Failed
+    }
+}
