@@ -660,7 +660,7 @@ namespace IxmeRix.Models
             {
                 Logger.LogMethodEntry(LOGSEVERITY.INFO);
 
-                // A failed download raises no status change here; only the temp files are removed.
+                // A failed download, or a package that fails its checks, ends the phase as Failed.
                 if (e.Error == null)
                 {
                     if (File.Exists(UpdateConfig.PackageFilePath))
@@ -686,7 +686,6 @@ namespace IxmeRix.Models
                     }
                     else
                     {
-                        // This marks the phase as Failed without raising StatusUpdated.
                         Phase = UpdatePhase.Failed;
                         Logger.Log(String.Format("CheckMD5 Error, temp={0}, xml={1}", 
                             CheckPackageMD5.GetInstallPackageMD5(_PackageTempFilePath),
@@ -694,10 +693,23 @@ namespace IxmeRix.Models
                         , LOGSEVERITY.ERROR);
                     }
                 }
+                else
+                {
+                    Phase = UpdatePhase.Failed;
+                    Logger.Log(e.Error.Message, LOGSEVERITY.ERROR);
+                }
 
                 // This runs whether the download succeeded or failed. After a successful rename,
                 // the temp name no longer exists.
                 _TryToDeleteFiles(_StorageFolder, UpdateConfig.PackageTempFileFilterPattern);
+
+                if (Phase == UpdatePhase.Failed)
+                {
+                    IsActionFinished = true;
+                    IsActionSuccessful = false;
+                    TotalProgress = UpdateConfig.ProgressEnd;
+                    _NotifyRegistersWhenStatusUpated();
+                }
 
                 Logger.LogMethodExit(LOGSEVERITY.INFO);
             }

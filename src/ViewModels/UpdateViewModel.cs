@@ -102,7 +102,7 @@ namespace IxmeRix.ViewModels
                                 }
                                 // With no update needed, listeners hear at once; otherwise the
                                 // notice comes from _OnModelStatusUpdated when the model reports
-                                // Finished.
+                                // Finished or Failed.
                                 if (!_Model.IsUpdateNeeded)
                                 {
                                     _NotifyRegistersWhenUpdateFinished();
@@ -253,7 +253,20 @@ namespace IxmeRix.ViewModels
                 // notify.
                 if (_Model.IsActionFinished && _Model.Phase == UpdatePhase.Finished)
                 {
+                    _LaunchPromptDialog();
                     _NotifyRegistersWhenUpdateFinished();
+                }
+                // A failed download ends the run as a failed step in Start does.
+                else if (_Model.IsActionFinished && _Model.Phase == UpdatePhase.Failed)
+                {
+                    if (App.ToTryTillSuccess)
+                    {
+                        _Restart();
+                    }
+                    else
+                    {
+                        _NotifyRegistersWhenUpdateFinished();
+                    }
                 }
                 Logger.LogMethodExit();
             }

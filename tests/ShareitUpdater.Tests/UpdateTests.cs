@@ -97,17 +97,29 @@ namespace ShareitUpdater.Tests
         }
 
         /// <summary>
-        /// Runs Wait, Prepare, Check and DownloadAsync, then waits until the download has ended.
+        /// Runs Wait, Prepare, Check and DownloadAsync, then waits until the download has ended;
+        /// gives the status of the last StatusUpdated.
         /// </summary>
-        private static UpdateModel _RunDownload()
+        private static UpdateModel _RunDownload(out string lastStatus)
         {
             UpdateModel model = new UpdateModel();
+            string status = null;
+            ManualResetEventSlim ended = new ManualResetEventSlim();
+            model.StatusUpdated += (sender, e) =>
+            {
+                status = string.Format("{0} {1} {2} {3}", model.Phase, model.IsActionFinished, model.IsActionSuccessful, model.TotalProgress);
+                if (model.IsActionFinished && (model.Phase == UpdatePhase.Finished || model.Phase == UpdatePhase.Failed))
+                {
+                    ended.Set();
+                }
+            };
             Assert.True(model.Wait());
             Assert.True(model.Prepare());
             Assert.True(model.Check());
             Assert.True(model.IsUpdateNeeded);
             Assert.True(model.DownloadAsync());
-            Assert.True(SpinWait.SpinUntil(() => model.Phase == UpdatePhase.Finished || model.Phase == UpdatePhase.Failed, 30000));
+            Assert.True(ended.Wait(30000));
+            lastStatus = status;
             return model;
         }
 
@@ -116,11 +128,11 @@ namespace ShareitUpdater.Tests
         {
             _TrustRoot(true);
             _Subscribe("2.0.0.0", PackageMD5);
+            string status;
 
-            UpdateModel model = _RunDownload();
+            _RunDownload(out status);
 
-            Assert.Equal(UpdatePhase.Finished, model.Phase);
-            Assert.Equal(100, model.TotalProgress);
+            Assert.Equal("Finished True True 100", status);
             Assert.True(File.Exists(UpdateConfig.PackageFilePath));
             Version version;
             Assert.True(UpdateModel.IsUpdatePackageAvailable(out version));
@@ -144,10 +156,11 @@ namespace ShareitUpdater.Tests
         {
             _TrustRoot(true);
             _Subscribe("2.0.0.0", "00000000000000000000000000000000");
+            string status;
 
-            UpdateModel model = _RunDownload();
+            _RunDownload(out status);
 
-            Assert.Equal(UpdatePhase.Failed, model.Phase);
+            Assert.Equal("Failed True False 100", status);
             Assert.False(File.Exists(UpdateConfig.PackageFilePath));
         }
 
