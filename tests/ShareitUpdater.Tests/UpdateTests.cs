@@ -16,7 +16,7 @@ using System.Threading;
 using Xunit;
 using TrustStatus = IxmeRix.Helper.TrustStatus;
 
-// The tests share the registry, the Temp variable, the root store and the server's port.
+// The tests share the registry, the Temp variable, the root store and the setting SubscriptionAdress.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ShareitUpdater.Tests
@@ -24,7 +24,8 @@ namespace ShareitUpdater.Tests
     public class UpdateTests : IDisposable
     {
         private static readonly string DataFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData");
-        private static readonly byte[] Package = File.ReadAllBytes(Path.Combine(DataFolder, "SHAREitSetup.exe"));
+        private static readonly string PackagePath = Path.Combine(DataFolder, "SHAREitSetup.exe");
+        private static readonly byte[] Package = File.ReadAllBytes(PackagePath);
         private static readonly string PackageMD5 = BitConverter.ToString(MD5.Create().ComputeHash(Package)).Replace("-", "");
 
         private readonly HttpListener _listener = new HttpListener();
@@ -167,12 +168,10 @@ namespace ShareitUpdater.Tests
         [Fact]
         public void OnlyFilesSignedUnderTrustedRootAreTrusted()
         {
-            string package = Path.Combine(DataFolder, "SHAREitSetup.exe");
-
             Assert.NotEqual(TrustStatus.TRUSTED, FileValidator.GetTrustStatus(typeof(UpdateTests).Assembly.Location));
-            Assert.NotEqual(TrustStatus.TRUSTED, FileValidator.GetTrustStatus(package));
+            Assert.NotEqual(TrustStatus.TRUSTED, FileValidator.GetTrustStatus(PackagePath));
             _TrustRoot(true);
-            Assert.Equal(TrustStatus.TRUSTED, FileValidator.GetTrustStatus(package));
+            Assert.Equal(TrustStatus.TRUSTED, FileValidator.GetTrustStatus(PackagePath));
         }
 
         [Fact]
