@@ -36,8 +36,10 @@ namespace IxmeRix.Helper
             {
                 Logger.LogMethodEntry(LOGSEVERITY.DEBUG);
 
-                RegistryKey registKey = Registry.LocalMachine.OpenSubKey(UpdateConfig.InstalledPackageKey);
-                installedVersion = new Version((string)registKey.GetValue(UpdateConfig.InstalledPackageVersionValue, UpdateConfig.DefaultVersionValue));
+                using (RegistryKey registKey = Registry.LocalMachine.OpenSubKey(UpdateConfig.InstalledPackageKey))
+                {
+                    installedVersion = new Version((string)registKey.GetValue(UpdateConfig.InstalledPackageVersionValue, UpdateConfig.DefaultVersionValue));
+                }
 
                 Logger.LogMethodExit(LOGSEVERITY.DEBUG);
             }
@@ -248,6 +250,11 @@ namespace IxmeRix.Helper
         /// </summary>
         private static bool CheckLocationCondition(LocationType location)
         {
+            if (null == location)
+            {
+                return true;
+            }
+
             if (!CheckRegionCondition(location.RegionScopes))
             {
                 return false;

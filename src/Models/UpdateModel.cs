@@ -142,21 +142,23 @@ namespace IxmeRix.Models
 
 
         //Internal Method
-        private static void _TryToRenameFile(string oldName, string newName)
+        private static bool _TryToRenameFile(string oldName, string newName)
         {
             try
             {
                 Logger.LogMethodEntry(LOGSEVERITY.INFO);
 
-                // File.Move does not overwrite an existing target. Any failure is only logged, and
-                // the caller is not told.
+                // File.Move does not overwrite an existing target. A failure is logged, and the
+                // caller gets false.
                 File.Move(oldName, newName);
 
                 Logger.LogMethodExit(LOGSEVERITY.INFO);
+                return true;
             }
             catch (Exception ex)
             {
                 Logger.LogMethodException(ex.Message, LOGSEVERITY.ERROR);
+                return false;
             }
         }
 
@@ -575,7 +577,7 @@ namespace IxmeRix.Models
                     _WebPackageMD5 = null;
                     _WebPackageURL = null;
                     _CheckInternetConnectionClient.Dispose(); _CheckInternetConnectionClient = null;
-                    _DownloadWebSubscriptionClient.Dispose(); _CheckInternetConnectionClient = null;
+                    _DownloadWebSubscriptionClient.Dispose(); _DownloadWebSubscriptionClient = null;
                     _DownloadWebPackageClient.Dispose(); _DownloadWebPackageClient = null;
                     _DownloadWebPackageProgress = 0;
                     _PackageTempFilePath = "";
@@ -665,7 +667,7 @@ namespace IxmeRix.Models
                 {
                     if (File.Exists(UpdateConfig.PackageFilePath))
                     {
-                        _TryToDeleteFiles(_StorageFolder, UpdateConfig.PackageFilePath);
+                        _TryToDeleteFiles(_StorageFolder, UpdateConfig.PackageFileName);
                     }
 
                     // Both the subscription's MD5 and the file's trust status must pass. Because
@@ -675,14 +677,20 @@ namespace IxmeRix.Models
                     {
                         // The temp file gets the final package name only after both checks pass,
                         // so PackageFilePath never holds an unverified download from this path.
-                        _TryToRenameFile(_PackageTempFilePath, UpdateConfig.PackageFilePath);
+                        // A package that can't take that name fails the phase.
+                        if (_TryToRenameFile(_PackageTempFilePath, UpdateConfig.PackageFilePath))
+                        {
+                            IsActionFinished = true;
+                            IsActionSuccessful = true;
+                            TotalProgress = UpdateConfig.ProgressEnd;
+                            Phase = UpdatePhase.Finished;
 
-                        IsActionFinished = true;
-                        IsActionSuccessful = true;
-                        TotalProgress = UpdateConfig.ProgressEnd;
-                        Phase = UpdatePhase.Finished;
-                        
-                        _NotifyRegistersWhenStatusUpated();
+                            _NotifyRegistersWhenStatusUpated();
+                        }
+                        else
+                        {
+                            Phase = UpdatePhase.Failed;
+                        }
                     }
                     else
                     {

@@ -70,49 +70,56 @@ namespace IxmeRix.ViewModels
                         try
                         {
                             Logger.LogMethodEntry();
-                            // Offline, nothing runs here; the monitor loop calls _Restart once the
-                            // connection returns while the phase is still Waiting.
-                            if (!_IsInternetConnctionAvailable())
+                            // One run at a time; the monitor changes the model's state under the
+                            // same lock.
+                            lock (_ModelLock)
                             {
-                                Logger.Log(string.Format(@"Current Internet Connection Is not Available, wait for _StartMonitoringNetworkConnection!"));
-                            }
-                            else
-                            {
-                                Logger.Log(string.Format(@"Current Internet Connection Is Available, Start download logic!"), LOGSEVERITY.Warning);
-                                // Retries through _Restart always pass true.
-                                if (toReset)
+                                // Offline, nothing runs here but setting the phase to Waiting; the
+                                // monitor loop calls _Restart once the connection returns while the
+                                // phase is still Waiting.
+                                if (!_IsInternetConnctionAvailable())
                                 {
-                                    _Model.Reset();
-                                }
-                                if (!_Model.Wait())
-                                {
-                                    // The current Description becomes the message; the catch turns
-                                    // any failed step into a retry or a finish notice.
-                                    throw new Exception(Description);
-                                }
-                                App.DelayIfRunInBackground();
-                                if (!_Model.Prepare())
-                                {
-                                    throw new Exception(Description);
-                                }
-                                App.DelayIfRunInBackground();
-                                if (!_Model.Check())
-                                {
-                                    throw new Exception(Description);
-                                }
-                                // With no update needed, listeners hear at once; otherwise the
-                                // notice comes from _OnModelStatusUpdated when the model reports
-                                // Finished or Failed.
-                                if (!_Model.IsUpdateNeeded)
-                                {
-                                    _NotifyRegistersWhenUpdateFinished();
+                                    _Model.Phase = UpdatePhase.Waiting;
+                                    Logger.Log(string.Format(@"Current Internet Connection Is not Available, wait for _StartMonitoringNetworkConnection!"));
                                 }
                                 else
                                 {
+                                    Logger.Log(string.Format(@"Current Internet Connection Is Available, Start download logic!"), LOGSEVERITY.Warning);
+                                    // Retries through _Restart always pass true.
+                                    if (toReset)
+                                    {
+                                        _Model.Reset();
+                                    }
+                                    if (!_Model.Wait())
+                                    {
+                                        // The current Description becomes the message; the catch turns
+                                        // any failed step into a retry or a finish notice.
+                                        throw new Exception(Description);
+                                    }
                                     App.DelayIfRunInBackground();
-                                    if (!_Model.DownloadAsync())
+                                    if (!_Model.Prepare())
                                     {
                                         throw new Exception(Description);
+                                    }
+                                    App.DelayIfRunInBackground();
+                                    if (!_Model.Check())
+                                    {
+                                        throw new Exception(Description);
+                                    }
+                                    // With no update needed, listeners hear at once; otherwise the
+                                    // notice comes from _OnModelStatusUpdated when the model reports
+                                    // Finished or Failed.
+                                    if (!_Model.IsUpdateNeeded)
+                                    {
+                                        _NotifyRegistersWhenUpdateFinished();
+                                    }
+                                    else
+                                    {
+                                        App.DelayIfRunInBackground();
+                                        if (!_Model.DownloadAsync())
+                                        {
+                                            throw new Exception(Description);
+                                        }
                                     }
                                 }
                             }
@@ -155,6 +162,7 @@ namespace IxmeRix.ViewModels
         private WebClient _CheckInternetConnectionClient { get; set; }
         private bool _LastInternetConnectionState { get; set; }
         private bool _ToStopMonitoringInternetConnection { get; set; }
+        private readonly object _ModelLock = new object();
 
         #endregion
 
@@ -188,8 +196,12 @@ namespace IxmeRix.ViewModels
                 // Raising the flag first lets the monitor loop leave at its next slice; nothing
                 // here waits for it to exit.
                 _ToStopMonitoringInternetConnection = true;
-                _CheckInternetConnectionClient.Dispose();
-                _CheckInternetConnectionClient = null;
+                // The probe uses the client under this lock.
+                lock (this)
+                {
+                    _CheckInternetConnectionClient.Dispose();
+                    _CheckInternetConnectionClient = null;
+                }
                 // Unsubscribe before disposing so later status events do not reach this instance.
                 _Model.StatusUpdated -= _OnModelStatusUpdated;
                 _Model.Dispose();
@@ -330,6 +342,8 @@ namespace IxmeRix.ViewModels
 
         private void _StartMonitoringNetworkConnection()
         {
+            // Cleared before the work item is queued, so a Dispose before it runs still stops it.
+            _ToStopMonitoringInternetConnection = false;
             ThreadPool.QueueUserWorkItem(state =>
             {
                 try
@@ -337,7 +351,6 @@ namespace IxmeRix.ViewModels
                     Logger.LogMethodEntry();
                     // Only changes after this baseline trigger actions; a connection already up at
                     // startup starts no run here.
-                    _ToStopMonitoringInternetConnection = false;
                     _LastInternetConnectionState = _IsInternetConnctionAvailable();
                     while (!_ToStopMonitoringInternetConnection)
                     {
@@ -345,32 +358,35 @@ namespace IxmeRix.ViewModels
                         if (currentState != _LastInternetConnectionState)
                         {
                             _LastInternetConnectionState = currentState;
-                            // Losing the connection returns the model to Waiting with zero
-                            // progress, shown as waiting for a connection.
-                            if (!currentState)
+                            lock (_ModelLock)
                             {
-                                //from available to not available
-                                _Model.Phase = UpdatePhase.Waiting;
-                                _Model.TotalProgress = 0;
-                                _Model.IsActionFinished = false;
-                                _Model.IsActionSuccessful = false;
-                                _OnModelStatusUpdated(this, null);
-                            }
-                            else
-                            {
-                                //from not available to available
-                                if (_Model.Phase == UpdatePhase.Waiting)
+                                // Losing the connection returns the model to Waiting with zero
+                                // progress, shown as waiting for a connection.
+                                if (!currentState)
                                 {
-                                    //to startup last update
+                                    //from available to not available
+                                    _Model.Phase = UpdatePhase.Waiting;
                                     _Model.TotalProgress = 0;
-                                    // A finished, successful wait makes the description say the
-                                    // connection is available before restarting.
-                                    _Model.IsActionFinished = true;
-                                    _Model.IsActionSuccessful = true;
+                                    _Model.IsActionFinished = false;
+                                    _Model.IsActionSuccessful = false;
                                     _OnModelStatusUpdated(this, null);
-                                    // Only a model still in Waiting restarts, so a run already
-                                    // past the wait keeps going.
-                                    _Restart();
+                                }
+                                else
+                                {
+                                    //from not available to available
+                                    if (_Model.Phase == UpdatePhase.Waiting)
+                                    {
+                                        //to startup last update
+                                        _Model.TotalProgress = 0;
+                                        // A finished, successful wait makes the description say the
+                                        // connection is available before restarting.
+                                        _Model.IsActionFinished = true;
+                                        _Model.IsActionSuccessful = true;
+                                        _OnModelStatusUpdated(this, null);
+                                        // Only a model still in Waiting restarts, so a run already
+                                        // past the wait keeps going.
+                                        _Restart();
+                                    }
                                 }
                             }
                         }

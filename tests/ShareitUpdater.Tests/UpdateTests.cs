@@ -33,6 +33,7 @@ namespace ShareitUpdater.Tests
         private readonly X509Certificate2 _root = new X509Certificate2(Path.Combine(DataFolder, "TestRoot.cer"));
         private readonly string _server;
         private string _subscription;
+        private bool _toWriteOldPackage;
 
         public UpdateTests()
         {
@@ -65,6 +66,10 @@ namespace ShareitUpdater.Tests
                 {
                     HttpListenerContext context = _listener.GetContext();
                     byte[] body = context.Request.Url.AbsolutePath.EndsWith(".exe") ? Package : Encoding.UTF8.GetBytes(_subscription);
+                    if (body == Package && _toWriteOldPackage)
+                    {
+                        File.WriteAllText(UpdateConfig.PackageFilePath, "old");
+                    }
                     context.Response.ContentLength64 = body.Length;
                     context.Response.OutputStream.Write(body, 0, body.Length);
                     context.Response.Close();
@@ -138,6 +143,14 @@ namespace ShareitUpdater.Tests
             Version version;
             Assert.True(UpdateModel.IsUpdatePackageAvailable(out version));
             Assert.Equal(new Version("2.0.0.0"), version);
+
+            // A package that is in storage again when the download ends gives way to the new one.
+            _toWriteOldPackage = true;
+
+            _RunDownload(out status);
+
+            Assert.Equal("Finished True True 100", status);
+            Assert.Equal(Package, File.ReadAllBytes(UpdateConfig.PackageFilePath));
         }
 
         [Fact]
@@ -153,7 +166,7 @@ namespace ShareitUpdater.Tests
         }
 
         [Fact]
-        public void PackageWithWrongMD5Fails()
+        public void PackageThatFailsDownloadOrMD5Fails()
         {
             _TrustRoot(true);
             _Subscribe("2.0.0.0", "00000000000000000000000000000000");
@@ -163,6 +176,13 @@ namespace ShareitUpdater.Tests
 
             Assert.Equal("Failed True False 100", status);
             Assert.False(File.Exists(UpdateConfig.PackageFilePath));
+
+            _Subscribe("2.0.0.0", PackageMD5);
+            _subscription = _subscription.Replace(_server, "file:///missing/");
+
+            _RunDownload(out status);
+
+            Assert.Equal("Failed True False 100", status);
         }
 
         [Fact]
@@ -203,6 +223,11 @@ namespace ShareitUpdater.Tests
 
                 Assert.False(UpdateConditionHelper.CheckTargetsCondition(targets.GetRange(0, 4), out url, out md5));
                 Assert.Equal(string.Empty, url);
+
+                // A target without Location is held to its other scopes alone.
+                targets[4].Location = null;
+                Assert.True(UpdateConditionHelper.CheckTargetsCondition(targets, out url, out md5));
+                Assert.Equal("match?timestamp=42", url);
             }
             finally
             {
