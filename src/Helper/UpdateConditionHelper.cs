@@ -29,7 +29,7 @@ namespace IxmeRix.Helper
         /// Get version of installed SHAREit from registry.
         /// </summary>
         /// <returns> SHAREit version</returns>
-        public static Version _GetInstalledPackageVersion()
+        public static Version GetInstalledPackageVersion()
         {
             Version installedVersion = new Version(UpdateConfig.DefaultVersionValue);
             try
@@ -59,7 +59,7 @@ namespace IxmeRix.Helper
             bool isInScope = false;
             if (null != versions)
             {
-                Version currentVersion = _GetInstalledPackageVersion();
+                Version currentVersion = GetInstalledPackageVersion();
                 if (string.IsNullOrEmpty(versions.max)
                     && string.IsNullOrEmpty(versions.min))
                 {

@@ -62,7 +62,7 @@ namespace IxmeRix.Models
                         fileInfo.CompanyName.ToLower().Contains(UpdateConfig.PackageCompanyName.ToLower()))
                     {
                         updatePackageVersion = new Version(fileInfo.FileVersion.Trim());
-                        Version installedPackageVersion = UpdateConditionHelper._GetInstalledPackageVersion();
+                        Version installedPackageVersion = UpdateConditionHelper.GetInstalledPackageVersion();
                         // Only a strictly newer version is an update; an equal version is not.
                         isAvailable = updatePackageVersion > installedPackageVersion;
                     }
@@ -522,7 +522,7 @@ namespace IxmeRix.Models
 
                 _IsDisposed = false;
                 _StorageFolder = new DirectoryInfo(UpdateConfig.StorageFolder);
-                _InstalledPackageVersion = UpdateConditionHelper._GetInstalledPackageVersion();
+                _InstalledPackageVersion = UpdateConditionHelper.GetInstalledPackageVersion();
                 _WebPackageVersion = new Version(UpdateConfig.DefaultVersionValue);
                 _WebPackageMD5 = "";
                 _WebPackageURL = "";
