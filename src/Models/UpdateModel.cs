@@ -476,9 +476,9 @@ namespace IxmeRix.Models
 
                 // The temp path is built from the package path plus the current ticks, so each
                 // attempt gets a new name.
-                string tempFilePathInUse = DateTime.Now.Ticks.ToString();
+                string tempFileTicks = DateTime.Now.Ticks.ToString();
                 _PackageTempFilePath = String.Format(UpdateConfig.PackageTempFilePathFormamt,
-                    UpdateConfig.PackageFilePath, tempFilePathInUse);
+                    UpdateConfig.PackageFilePath, tempFileTicks);
                 // The method returns once the download has started, so true means "started".
                 // Progress and completion arrive through the WebClient events, and
                 // IsActionFinished stays false until then.

@@ -76,13 +76,10 @@ namespace Shareit.Helper
             {
                 foreach (ManagementObject oReturn in managementObjSearcher.Get())
                 {
-                    ManagementBaseObject argList = null;
-                    ManagementBaseObject managementBaseObject1 = null;
+                    ManagementBaseObject argList = oReturn.GetMethodParameters("GetOwner");
+                    ManagementBaseObject ownerInfo = oReturn.InvokeMethod("GetOwner", argList, null);
 
-                    argList = oReturn.GetMethodParameters("GetOwner");
-                    managementBaseObject1 = oReturn.InvokeMethod("GetOwner", argList, null);
-
-                    userName = managementBaseObject1["User"].ToString();
+                    userName = ownerInfo["User"].ToString();
                     // The query filters on one process ID, so only the first result matters.
                     break;
                 }
