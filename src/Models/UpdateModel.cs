@@ -536,7 +536,7 @@ namespace IxmeRix.Models
                 Phase = UpdatePhase.Waiting;
                 IsActionFinished = false;
                 IsActionSuccessful = false;
-                TotalProgress = 0;
+                TotalProgress = UpdateConfig.ProgressBegin;
                 IsUpdateNeeded = false;
 
                 // Only the package client reports progress and completion. The other two clients
@@ -585,7 +585,7 @@ namespace IxmeRix.Models
                     Phase = UpdatePhase.Waiting;
                     IsActionFinished = false;
                     IsActionSuccessful = false;
-                    TotalProgress = 0;
+                    TotalProgress = UpdateConfig.ProgressBegin;
                     IsUpdateNeeded = false;
                 }
 

@@ -366,7 +366,7 @@ namespace IxmeRix.ViewModels
                                 {
                                     //from available to not available
                                     _Model.Phase = UpdatePhase.Waiting;
-                                    _Model.TotalProgress = 0;
+                                    _Model.TotalProgress = UpdateConfig.ProgressBegin;
                                     _Model.IsActionFinished = false;
                                     _Model.IsActionSuccessful = false;
                                     _OnModelStatusUpdated(this, null);
@@ -377,7 +377,7 @@ namespace IxmeRix.ViewModels
                                     if (_Model.Phase == UpdatePhase.Waiting)
                                     {
                                         //to startup last update
-                                        _Model.TotalProgress = 0;
+                                        _Model.TotalProgress = UpdateConfig.ProgressBegin;
                                         // A finished, successful wait makes the description say the
                                         // connection is available before restarting.
                                         _Model.IsActionFinished = true;
