@@ -631,7 +631,7 @@ namespace IxmeRix.Models
 
                 // Percent of the package received, from 0 to 100. For example, 512 of 2048 bytes
                 // gives 25.
-                double curProgress = ((double)e.BytesReceived / (double)e.TotalBytesToReceive) * 100;
+                double curProgress = ((double)e.BytesReceived / e.TotalBytesToReceive) * 100;
                 double deltaProgress = curProgress - _DownloadWebPackageProgress;
                 // Status is raised only when the percentage grows by more than 0.0099 points. The
                 // growth is scaled by 0.75, so a whole download adds 75 points to TotalProgress.
@@ -731,7 +731,7 @@ namespace IxmeRix.Models
         //Internal Method
         private bool _IsValidUpdatePackage(Version targetVersion)
         {
-            return !targetVersion.Equals((new Version(UpdateConfig.DefaultVersionValue))) &&
+            return !targetVersion.Equals(new Version(UpdateConfig.DefaultVersionValue)) &&
                 targetVersion > _InstalledPackageVersion;
         }
 
@@ -764,7 +764,7 @@ namespace IxmeRix.Models
                         Version targetVersion = new Version(Subscription.Version);
                         // The default version means "no version". Only a strictly newer version
                         // counts.
-                        if (!targetVersion.Equals((new Version(UpdateConfig.DefaultVersionValue))) && targetVersion > _InstalledPackageVersion)
+                        if (!targetVersion.Equals(new Version(UpdateConfig.DefaultVersionValue)) && targetVersion > _InstalledPackageVersion)
                         {
                             // The package URL also gets the ticks value appended, so each request
                             // differs.
